@@ -1,0 +1,4 @@
+internal struct Defines
+{
+    public const string ModuleName = "LOG";
+}
