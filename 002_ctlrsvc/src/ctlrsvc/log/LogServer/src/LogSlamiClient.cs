@@ -1,3 +1,4 @@
+using Dus = Ixvera.Proglibs.Dus;
 using System;
 using System.Collections.Generic;
 using Ixvera.Proglibs.Dus;

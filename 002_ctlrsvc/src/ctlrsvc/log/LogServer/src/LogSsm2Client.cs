@@ -1,3 +1,4 @@
+using Dus = Ixvera.Proglibs.Dus;
 using System.Threading;
 using Ixvera.IFace.Ssm2i;
 using Ixvera.Proglibs.Dus;

@@ -1,3 +1,4 @@
+using Dus = Ixvera.Proglibs.Dus;
 using Ixvera.Proglibs;
 using Persisti=Ixvera.IFace.Persisti;
 
