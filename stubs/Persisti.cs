@@ -45,7 +45,7 @@ namespace Ixvera.IFace.Persisti
 
         public Persist()
         {
-            var file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LogSettings.txt");
+            var file = Path.Combine(Path.GetDirectoryName(typeof(Persist).Assembly.Location), "LogSettings.txt");
             foreach (var line in File.ReadAllLines(file).Where(l => l.Contains("=") && !l.StartsWith("#")))
             {
                 var split = line.IndexOf('=');
