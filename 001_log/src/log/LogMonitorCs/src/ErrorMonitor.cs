@@ -84,7 +84,7 @@ namespace Ixvera.Ctlrsvc.ErrorMon
         {
             Dus.Trace2("StartFileDetectionService:");
             _mWatcher.BeginInit();
-            _mWatcher.Path = MNonPersistentErrorDir + @"\";
+            _mWatcher.Path = MNonPersistentErrorDir + "/";
             _mWatcher.Filter = "*.err";
             Dus.Trace2("FileWatcher: Path and Filter set");
 
