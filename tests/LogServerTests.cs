@@ -33,6 +33,7 @@ namespace Ixvera.Ctlrsvc.Log.Tests
             Assert.Empty(CosConnector.Server.EnabledRules);
             Assert.Empty(UsagelogServerConnector.Server.Clients);
             Assert.Empty(PersistConnector.Server.Clients);
+            Assert.Empty(CosConnector.Server.Clients);
         }
 
         [Fact]
@@ -84,6 +85,20 @@ namespace Ixvera.Ctlrsvc.Log.Tests
             {
                 Assert.Contains(archive.Entries, e => e.Name == "client.log");
             }
+        }
+
+        [Fact]
+        public void ZipWaitsForASilentLoggingClientUntilTheTimeout()
+        {
+            var server = StartModule();
+            var session = server.RegisterClient("test");
+            session.RegisterLoggingClient(new LoggingClient());
+            server.RegisterClient("silent").RegisterLoggingClient(new LoggingClient { AnswerDone = false });
+
+            var zipClient = new ZipClient();
+            session.CreateZippedLogFile(ZipLogType.CRASHLOG, zipClient);
+            Assert.False(zipClient.Created.Wait(5000));
+            Assert.True(zipClient.Created.Wait(90000), "no zip after the timeout of one minute");
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Threading;
-using Ixvera.Ctlrsvc.Log;
 using Ixvera.IFace.Cosi;
 using Ixvera.IFace.Logi;
 using Ixvera.IFace.Logmonitor;
