@@ -176,6 +176,8 @@ namespace Ixvera.Ctlrsvc.Log.Tests
             var unitStore = @"\\unit2\\G\\logstore\\";
             Directory.CreateDirectory(unitStore);
             File.WriteAllText(Path.Combine(unitStore, "left.zip"), "zip");
+            File.WriteAllText(Path.Combine(unitStore, "kept.zip"), "zip");
+            File.WriteAllText(@"C:\ixvera\repro\\\log\\logstore\\2_kept.zip", "moved before");
             File.WriteAllText(Path.Combine(unitStore, "unit.log"), "unit log");
             SlamiServerConnector.Server.SetRipUnits(new List<RipUnitInfo>
             {
@@ -187,13 +189,14 @@ namespace Ixvera.Ctlrsvc.Log.Tests
             var session = StartModule().RegisterClient("test");
             Assert.False(File.Exists(Path.Combine(unitStore, "left.zip")));
             Assert.True(File.Exists(@"C:\ixvera\repro\\\log\\logstore\\2_left.zip"));
+            Assert.True(File.Exists(Path.Combine(unitStore, "kept.zip")), "a zip that could not be copied stays");
 
             var zip = Zip(client => session.CreateZippedLogFile(ZipLogType.TROUBLELOG, client));
             using (var archive = ZipFile.OpenRead(zip))
             {
                 Assert.Single(archive.Entries, e => e.Name.StartsWith("2_ZIPLOGTYPE_TRBL_"));
             }
-            Assert.Empty(Directory.GetFiles(unitStore, "*.zip"));
+            Assert.Equal(new[] { "kept.zip" }, Directory.GetFiles(unitStore, "*.zip").Select(Path.GetFileName));
         }
 
         [Fact]

@@ -174,6 +174,7 @@ namespace Ixvera.Ctlrsvc.Log {
                                     File.Copy(zipFile, destFilePath);
                                 } catch (Exception ex) {
                                     Dus.Dus.Trace2("ERR Copy: " + ex);
+                                    continue;
                                 }
 
                                 try {

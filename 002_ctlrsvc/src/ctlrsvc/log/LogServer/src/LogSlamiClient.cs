@@ -78,17 +78,17 @@ namespace Ixvera.Ctlrsvc.Log {
         }
 
         public void RipUnitInfoUpdate(List<RipUnitInfo> ripUnitInfo) {
-            MRipunitInfo.Clear();
+            lock (MRipunitInfo) {
+                MRipunitInfo.Clear();
 
-            foreach (var info in ripUnitInfo) {
-                if (!info.IsMaster && info.State != RipUnitState.Shutdowning) {
-                    Dus.Dus.Trace2("ripunitIP: " + info.RipUnitCmdNetIp + " Id: " + info.BmmRipUnitId);
-                    lock (MRipunitInfo) {
+                foreach (var info in ripUnitInfo) {
+                    if (!info.IsMaster && info.State != RipUnitState.Shutdowning) {
+                        Dus.Dus.Trace2("ripunitIP: " + info.RipUnitCmdNetIp + " Id: " + info.BmmRipUnitId);
                         MRipunitInfo.Add(info);
                     }
-                }
-                else {
-                    Dus.Dus.Trace2("isMaster:" + info.RipUnitCmdNetIp + " Id: " + info.BmmRipUnitId);
+                    else {
+                        Dus.Dus.Trace2("isMaster:" + info.RipUnitCmdNetIp + " Id: " + info.BmmRipUnitId);
+                    }
                 }
             }
         }
