@@ -6,7 +6,6 @@ using Ixvera.IFace.Datetime;
 using Ixvera.IFace.Logmonitor;
 using Ixvera.Proglibs.Dus;
 using DateTime = Ixvera.IFace.Datetime.DateTime;
-using Log = Ixvera.Ctlrsvc.ErrorMon.ErrorMonitor;
 
 namespace Ixvera.Ctlrsvc.ErrorMon
 {
@@ -26,8 +25,8 @@ namespace Ixvera.Ctlrsvc.ErrorMon
 
         public static bool ReadErrorFile(string fileNameErrorInfo, ref LogMessage error)
         {
-            var errorMonitor = new DusReadError();
-            return errorMonitor.ReadFile(fileNameErrorInfo, ref error);
+            var reader = new DusReadError();
+            return reader.ReadFile(fileNameErrorInfo, ref error);
         }
 
         private bool ReadFile(string fileNameErrorInfo, ref LogMessage error)

@@ -9,7 +9,6 @@ using Ixvera.IFace.Datetime;
 using Ixvera.IFace.Logmonitor;
 using Ixvera.Proglibs.Dus;
 using DateTime = Ixvera.IFace.Datetime.DateTime;
-using Log = Ixvera.Ctlrsvc.ErrorMon.ErrorMonitor;
 
 namespace Ixvera.Ctlrsvc.ErrorMon
 {

@@ -26,8 +26,8 @@ namespace Ixvera.Ctlrsvc.Log {
                     mLoggingClient = null;
                 }
 
-                foreach (var loggingClient in mLogCreators) {
-                    loggingClient.Dispose();
+                foreach (var logCreator in mLogCreators) {
+                    logCreator.Dispose();
                 }
                 mLogCreators.Clear();
             }
@@ -122,8 +122,8 @@ namespace Ixvera.Ctlrsvc.Log {
                     if (mLoggingClient != null) {
                         mLoggingClient = null;
                     }
-                    foreach (var loggingClient in mLogCreators) {
-                        loggingClient.Dispose();
+                    foreach (var logCreator in mLogCreators) {
+                        logCreator.Dispose();
                     }
                 }
                 mDisposed = true;
