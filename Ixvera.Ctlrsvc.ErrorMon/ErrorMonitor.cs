@@ -40,7 +40,7 @@ namespace Ixvera.Ctlrsvc.ErrorMon
             CreateDirIfNonExists(MPersistentErrorDir);
             CreateDirIfNonExists(MNonPersistentErrorDir);
             CreateDirIfNonExists(UsageLoggingErrorDir);
-            _mPersistentErrorFiles = GetFilesIDirectory(MPersistentErrorDir);
+            _mPersistentErrorFiles = GetFilesInDirectory(MPersistentErrorDir);
         }
 
         public bool GetNextPermanentError(ref LogMessage error)
@@ -167,7 +167,7 @@ namespace Ixvera.Ctlrsvc.ErrorMon
             }
         }
 
-        private List<string> GetFilesIDirectory(string dirname)
+        private List<string> GetFilesInDirectory(string dirname)
         {
             var returnValue = new List<string>();
             try
@@ -198,7 +198,7 @@ namespace Ixvera.Ctlrsvc.ErrorMon
 
         private void HandleUsageLoggingFilesImpl()
         {
-            List<string> files = GetFilesIDirectory(UsageLoggingErrorDir);
+            List<string> files = GetFilesInDirectory(UsageLoggingErrorDir);
 
             LogMessage error = new LogMessage();
             foreach (string fileName in files)
@@ -230,7 +230,7 @@ namespace Ixvera.Ctlrsvc.ErrorMon
 
         private void HandleNonPermanentErrorFilesImpl()
         {
-            List<string> files = GetFilesIDirectory(MNonPersistentErrorDir);
+            List<string> files = GetFilesInDirectory(MNonPersistentErrorDir);
 
             LogMessage error = new LogMessage();
             foreach (string fileName in files)

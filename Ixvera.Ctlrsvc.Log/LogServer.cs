@@ -14,7 +14,7 @@ namespace Ixvera.Ctlrsvc.Log {
     {
         private const    String Logdir                = @"C:\ixvera\Repro\log\logstore";
 
-        private const String MMaxNumberOfZipFilesFIle = @"etc\maxNumberOfZipLogFiles.txt";
+        private const String MMaxNumberOfZipFilesFile = @"etc\maxNumberOfZipLogFiles.txt";
         private const String MLogStoreDirLocal        = @"\\log\\logstore\\";
         private const String MLogStoreDirRemote       = @"\\G\\logstore\\";
 
@@ -36,7 +36,7 @@ namespace Ixvera.Ctlrsvc.Log {
             _mPersistClient = new PersistClient();
             var maxNumberOfZiplogFiles = _mPersistClient.GetMaxNumberOfZiplogFiles();
             Dus.Dus.Trace2("Log2DiskTimeout =  " + _mPersistClient.GetLog2DiskTimeout() );
-            var maxNumberOfZipLogFilesPath = GetIxveraRoot() + "\\" + MMaxNumberOfZipFilesFIle;
+            var maxNumberOfZipLogFilesPath = GetIxveraRoot() + "\\" + MMaxNumberOfZipFilesFile;
             
             try
             {

@@ -110,13 +110,13 @@ namespace Ixvera.Ctlrsvc.Log
         internal int GetMaxNumberOfZiplogFiles()
         {
             bool found;
-            string maxNumberOfZipLogFieles = _mPersistServerSession.GetStringAttributeByPath("RES_CTLRSVC_SETTINGS/RES_LOG_SETTINGS/ATTR_MAX_NUMBER_ZIPLOG_FILES", out found);
+            string maxNumberOfZipLogFiles = _mPersistServerSession.GetStringAttributeByPath("RES_CTLRSVC_SETTINGS/RES_LOG_SETTINGS/ATTR_MAX_NUMBER_ZIPLOG_FILES", out found);
             if (!found)
             {
                 Dus.Dus.Fatal("Configuration error: could not retrieve RES_CTLRSVC_SETTINGS/RES_LOG_SETTINGS/ATTR_MAX_NUMBER_ZIPLOG_FILES");
             }
-            Dus.Dus.Trace2("GetMaxNumberOfZiplogFiles: " + maxNumberOfZipLogFieles);
-            return int.Parse(maxNumberOfZipLogFieles);
+            Dus.Dus.Trace2("GetMaxNumberOfZiplogFiles: " + maxNumberOfZipLogFiles);
+            return int.Parse(maxNumberOfZipLogFiles);
         }
 
         /// <summary>get log inclusive filter setting</summary>
